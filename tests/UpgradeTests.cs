@@ -1,0 +1,46 @@
+using System.IO;
+using Xunit;
+
+public class UpgradeTests : Sandbox
+{
+    [Fact]
+    public void UpgradeMovesALegacyLayoutToTheCurrentNames()
+    {
+        string servers = Path.Combine(Root, Setup.ServersFolder);
+        string legacy = Path.Combine(servers, Setup.LegacyFolderName);
+        Setup.Install(legacy, false, false, null);
+        Directory.CreateDirectory(Path.Combine(servers, Setup.LegacyL2Folder));
+        File.WriteAllText(Path.Combine(servers, Setup.LegacyL2Folder, "l2.ini"), "client");
+
+        string log;
+        Assert.Equal(0, Run(out log, "--upgrade", "--quiet", "--target", legacy));
+        string games = Path.Combine(Root, Setup.GamesFolder);
+        string launcher = Path.Combine(games, Setup.LauncherFolder);
+        Assert.True(Setup.IsLauncherFolder(launcher));
+        Assert.Equal("client", File.ReadAllText(Path.Combine(games, Setup.L2Folder, "l2.ini")));
+        Assert.False(Directory.Exists(servers));
+        Assert.Contains("OK upgrade\n" + launcher + "\nmigrated-from " + legacy + "\n", log);
+    }
+
+    [Fact]
+    public void UpgradeRefusesFoldersThatAreNotOnlyALauncher()
+    {
+        string data = Path.Combine(Root, "Data");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "save.dat"), "mine");
+        string mixed = Path.Combine(Root, Setup.LegacyFolderName);
+        Setup.Install(mixed, false, false, null);
+        Directory.CreateDirectory(Path.Combine(mixed, "system"));
+
+        string log;
+        Assert.Equal(1, Run(out log, "--upgrade", "--quiet", "--target", data));
+        Assert.Contains("ERROR upgrade\nLa carpeta no contiene una instalación del launcher", log);
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(data, "save.dat")));
+
+        Assert.Equal(1, Run(out log, "--upgrade", "--quiet", "--target", mixed));
+        Assert.Contains("ERROR upgrade\nLa carpeta del launcher contiene archivos que no son del launcher", log);
+        Assert.True(Setup.IsLauncherFolder(mixed));
+        Assert.True(Directory.Exists(Path.Combine(mixed, "system")));
+        Assert.False(Directory.Exists(Path.Combine(Root, Setup.FolderName)));
+    }
+}
