@@ -563,8 +563,15 @@ internal static class Setup
 
     static object NewShell(out Type type)
     {
-        type = Type.GetTypeFromProgID("WScript.Shell");
+        // Without COM activation (Mono) the WScript stand-in beside Setup.exe takes its place.
+        try { type = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { type = Type.GetType("WScript.Shell, WScript", true); }
         return Activator.CreateInstance(type);
+    }
+
+    static void Release(object instance)
+    {
+        if (instance != null && Marshal.IsComObject(instance)) Marshal.ReleaseComObject(instance);
     }
 
     internal static string ShortcutTarget(string filename)
@@ -579,8 +586,8 @@ internal static class Setup
         }
         finally
         {
-            if (shortcut != null) Marshal.ReleaseComObject(shortcut);
-            Marshal.ReleaseComObject(shell);
+            Release(shortcut);
+            Release(shell);
         }
     }
 
@@ -741,8 +748,8 @@ internal static class Setup
         }
         finally
         {
-            if (shortcut != null) Marshal.ReleaseComObject(shortcut);
-            Marshal.ReleaseComObject(shell);
+            Release(shortcut);
+            Release(shell);
         }
     }
 

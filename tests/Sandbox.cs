@@ -26,7 +26,7 @@ public abstract class Sandbox : IDisposable
         try { Directory.Delete(Root, true); } catch { }
     }
 
-    // Runs Setup.exe as a user does, from the test folder (not xunit's shadow copy), with --log, and returns its exit code and the log.
+    // Runs Setup.exe as a user does, from the test folder (not xunit's shadow copy, which lacks WScript.dll), with --log, and returns its exit code and the log.
     protected int Run(out string log, params string[] args)
     {
         string file = Path.Combine(Root, "setup.log");
@@ -39,5 +39,13 @@ public abstract class Sandbox : IDisposable
             log = File.Exists(file) ? File.ReadAllText(file) : "";
             return process.ExitCode;
         }
+    }
+
+    protected static void Link(string file, string target)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        var shortcut = new WScript.Shell().CreateShortcut(file);
+        shortcut.TargetPath = target;
+        shortcut.Save();
     }
 }
