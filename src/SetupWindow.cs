@@ -33,6 +33,11 @@ sealed class SetupWindow : Form {
         install.Click += InstallClick;
         // Re-evaluated whenever the destination text changes.
         destination.TextChanged += delegate { UpdateMode(); };
+        // Clicking the read-only box picks the folder; Pick turns it into the launcher folder to use.
+        destination.Click += delegate {
+            using (var dialog = new FolderBrowserDialog { SelectedPath = destination.Text })
+                if (dialog.ShowDialog(this) == DialogResult.OK) destination.Text = Pick(dialog.SelectedPath);
+        };
         // Blocks closing while work runs, since the button is only disabled during installation.
         FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!install.Enabled) e.Cancel = true; };
 
@@ -42,7 +47,7 @@ sealed class SetupWindow : Form {
 
     // Accepts a launcher folder itself or a parent known to contain one; anything else is treated as a
     // brand-new install root.
-    static string Pick(string selected) {
+    internal static string Pick(string selected) {
         // Example: "D:\Games" with no launcher inside becomes "D:\Games\AgentGames\Launcher",
         // while "D:\AgentGames" becomes "D:\AgentGames\Launcher".
         if (Setup.IsLauncherFolder(selected)) return selected;
