@@ -170,8 +170,15 @@ internal static class Setup
         {
             using (Process process = Process.GetProcessById(pid))
             {
-                if (!process.WaitForExit(timeoutMs))
-                    throw new Exception("El launcher no se cerró a tiempo. Ciérralo y vuelve a intentarlo.");
+                // Polls HasExited, since under Mono WaitForExit(ms) returns false at once for a
+                // process it did not start.
+                DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                while (!process.HasExited)
+                {
+                    if (DateTime.UtcNow > deadline)
+                        throw new Exception("El launcher no se cerró a tiempo. Ciérralo y vuelve a intentarlo.");
+                    Thread.Sleep(250);
+                }
             }
         }
         catch (ArgumentException) { }

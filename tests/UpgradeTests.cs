@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -42,5 +43,19 @@ public class UpgradeTests : Sandbox
         Assert.True(Setup.IsLauncherFolder(mixed));
         Assert.True(Directory.Exists(Path.Combine(mixed, "system")));
         Assert.False(Directory.Exists(Path.Combine(Root, Setup.FolderName)));
+    }
+
+    [Fact]
+    public void UpgradeWaitsForTheLauncherToExit()
+    {
+        string launcher = Path.Combine(Root, Setup.FolderName);
+        Setup.Install(launcher, false, false, null);
+        using (Process running = Process.Start("sleep", "2"))
+        {
+            string log;
+            Assert.Equal(0, Run(out log, "--upgrade", "--quiet", "--target", launcher, "--wait-pid", running.Id.ToString()));
+            Assert.Contains("OK upgrade\n" + launcher + "\n", log);
+            Assert.True(running.HasExited);
+        }
     }
 }
