@@ -26,7 +26,8 @@ public abstract class Sandbox : IDisposable
         try { Directory.Delete(Root, true); } catch { }
     }
 
-    // Runs Setup.exe as a user does, from the test folder (not xunit's shadow copy, which lacks WScript.dll), with --log, and returns its exit code and the log.
+    // Runs Setup.exe as a user does, with --log, and returns its exit code and the log. It runs from
+    // the test folder, not xunit's shadow copy, which lacks WScript.dll.
     protected int Run(out string log, params string[] args)
     {
         string file = Path.Combine(Root, "setup.log");
