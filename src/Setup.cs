@@ -378,9 +378,9 @@ internal static class Setup
                 catch
                 {
                     // Puts the previous install back under its own name when staging cannot take
-                    // its place; clearing backup keeps the finally block from deleting the
-                    // restored copy.
-                    if (backup != null) { MoveWithRetry(backup, target, 60000); backup = null; }
+                    // its place; clearing backup, even when that move fails, keeps the finally
+                    // block from deleting the previous install.
+                    if (backup != null) try { MoveWithRetry(backup, target, 60000); } finally { backup = null; }
                     throw;
                 }
             }
@@ -392,9 +392,9 @@ internal static class Setup
                 catch
                 {
                     // Rollback: the old folder returns to its name before the error propagates, so
-                    // a failed upgrade leaves the previous version runnable.
-                    MoveWithRetry(backup, target, 60000);
-                    backup = null;
+                    // a failed upgrade leaves the previous version runnable; if it cannot, backup
+                    // is still cleared, so the previous version stays under the backup name.
+                    try { MoveWithRetry(backup, target, 60000); } finally { backup = null; }
                     throw;
                 }
             }

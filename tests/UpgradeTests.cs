@@ -1,5 +1,9 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 public class UpgradeTests : Sandbox
@@ -57,5 +61,25 @@ public class UpgradeTests : Sandbox
             Assert.Contains("OK upgrade\n" + launcher + "\n", log);
             Assert.True(running.HasExited);
         }
+    }
+
+    [Fact]
+    public async Task AFailedRollbackKeepsThePreviousVersion()
+    {
+        string launcher = Path.Combine(Root, Setup.FolderName);
+        Setup.Install(launcher, false, false, null);
+        File.WriteAllText(Path.Combine(launcher, "resources", "app.asar"), "previous");
+        Task occupy = null;
+        // The staged folder is gone when it should take the launcher's place, and the launcher's
+        // name is taken while that move is retried, so the rollback fails too.
+        Assert.ThrowsAny<Exception>(() => Setup.Install(launcher, false, true, line =>
+        {
+            if (!line.StartsWith("Reemplazando")) return;
+            Directory.Delete(Directory.GetDirectories(Root, Setup.FolderName + ".l2agent-stage-*").Single(), true);
+            occupy = Task.Run(() => { while (Directory.Exists(launcher)) Thread.Sleep(50); Directory.CreateDirectory(launcher); });
+        }));
+        await occupy;
+        string backup = Directory.GetDirectories(Root, Setup.FolderName + ".l2agent-old-*").Single();
+        Assert.Equal("previous", File.ReadAllText(Path.Combine(backup, "resources", "app.asar")));
     }
 }
