@@ -24,7 +24,7 @@ sealed class SetupWindow : Form {
         Label title = new Label { Text = "AGENT GAMES", Left = 26, Top = 24, Width = 550, Height = 34, Font = new Font("Segoe UI", 19f, FontStyle.Bold), ForeColor = Palette.Gold };
         Label subtitle = new Label { Text = "Lineage II · MU Online · Silkroad Online en un solo launcher.", Left = 28, Top = 68, Width = 550, Height = 26, ForeColor = Palette.Cyan };
         // A detected installation takes priority over the default root.
-        string suggested = Setup.DetectExisting() ?? Path.Combine("C:\\", "AgentGames", "Launcher");
+        string suggested = Setup.DetectExisting() ?? Path.Combine(Setup.NewInstallRoot, Setup.GamesFolder, Setup.LauncherFolder);
         destination = new TextBox { Left = 28, Top = 108, Width = 557, Text = suggested, ReadOnly = true };
         shortcuts = new CheckBox { Text = "Crear accesos directos en Escritorio e Inicio", Left = 28, Top = 151, Width = 550, Checked = true };
         install = new Button { Text = "Instalar", Left = 450, Top = 211, Width = 135, Height = 38, ForeColor = Color.Black };
@@ -51,13 +51,13 @@ sealed class SetupWindow : Form {
         // Example: "D:\Games" with no launcher inside becomes "D:\Games\AgentGames\Launcher",
         // while "D:\AgentGames" becomes "D:\AgentGames\Launcher".
         if (Setup.IsLauncherFolder(selected)) return selected;
-        foreach (string candidate in new[] { "Launcher", "LauncherL2Agent", "L2AgentLauncher", "L2ValterioLauncher" }) {
+        foreach (string candidate in new[] { Setup.LauncherFolder, Setup.NewFolderName, Setup.FolderName, Setup.LegacyFolderName }) {
             string existing = Path.Combine(selected, candidate);
             if (Setup.IsLauncherFolder(existing)) return existing;
         }
-        if (!string.Equals(Path.GetFileName(selected.TrimEnd(Path.DirectorySeparatorChar)), "AgentGames", StringComparison.OrdinalIgnoreCase))
-            return Path.Combine(selected, "AgentGames", "Launcher");
-        return Path.Combine(selected, "Launcher");
+        if (!string.Equals(Path.GetFileName(selected.TrimEnd(Path.DirectorySeparatorChar)), Setup.GamesFolder, StringComparison.OrdinalIgnoreCase))
+            return Path.Combine(selected, Setup.GamesFolder, Setup.LauncherFolder);
+        return Path.Combine(selected, Setup.LauncherFolder);
     }
 
     // True once the destination points at an existing installation: the wizard then updates it.
@@ -94,7 +94,7 @@ sealed class SetupWindow : Form {
     // True when some launcher instance for this folder is running; an updater overwriting the executables
     // mid-run is exactly how partial upgrades happen.
     static bool LauncherRunning(string folder) {
-        foreach (string exe in new[] { "L2AgentLauncher.exe", "L2ValterioLauncher.exe" })
+        foreach (string exe in new[] { Setup.ExeName, Setup.LegacyExeName })
             foreach (var proc in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)))
                 using (proc) {
                     // Any process with a matching name counts only when its executable sits in the
@@ -131,7 +131,7 @@ sealed class SetupWindow : Form {
                 return up ? Setup.MigrateLayout(layout, null) : layout;
             });
             status.Text = (up ? "Actualización completada." : "Instalación completada." )
-                + " Abre Agent Games desde su acceso directo o desde " + Path.Combine(root, "L2AgentLauncher.exe") + ".";
+                + " Abre Agent Games desde su acceso directo o desde " + Path.Combine(root, Setup.ExeName) + ".";
             install.Text = "Cerrar";
             // The button is reused as a close button, so the handler is swapped to stop a second
             // install.
