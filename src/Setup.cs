@@ -734,11 +734,11 @@ internal static class Setup
         try
         {
             shortcut = type.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { filename });
-            Type tshort = shortcut.GetType();
-            tshort.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { exe });
-            tshort.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcut, new object[] { dir });
+            Type shortcutType = shortcut.GetType();
+            shortcutType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { exe });
+            shortcutType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcut, new object[] { dir });
             string oldIcon = null;
-            try { oldIcon = (string)tshort.InvokeMember("IconLocation", BindingFlags.GetProperty, null, shortcut, null); }
+            try { oldIcon = (string)shortcutType.InvokeMember("IconLocation", BindingFlags.GetProperty, null, shortcut, null); }
             catch { }
             // Keep icons that a packaged game supplies itself; only retire ours.
             bool ownedIcon = false;
@@ -749,9 +749,9 @@ internal static class Setup
                     if (oldIcon.StartsWith(candidate, StringComparison.OrdinalIgnoreCase)) ownedIcon = true;
             // A null oldExes always sets the icon to the new exe's first icon.
             if (oldExes == null || ownedIcon)
-                tshort.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, new object[] { exe + ",0" });
-            tshort.InvokeMember("Description", BindingFlags.SetProperty, null, shortcut, new object[] { DisplayName });
-            tshort.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, new object[0]);
+                shortcutType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, new object[] { exe + ",0" });
+            shortcutType.InvokeMember("Description", BindingFlags.SetProperty, null, shortcut, new object[] { DisplayName });
+            shortcutType.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, new object[0]);
         }
         finally
         {
