@@ -114,7 +114,7 @@ sealed class SetupWindow : Form {
         if (up && LauncherRunning(Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar))) {
             MessageBox.Show(this,
                 "Cierra Agent Games (o L2 Agent Launcher) antes de actualizar, también desde la bandeja del sistema (junto al reloj).",
-                "Agent Games", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Setup.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
         install.Enabled = false;
@@ -140,7 +140,7 @@ sealed class SetupWindow : Form {
             install.Enabled = true;
         } catch (Exception error) {
             status.Text = "No se completó la instalación.";
-            MessageBox.Show(this, error.Message, "Agent Games", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            MessageBox.Show(this, error.Message, Setup.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             // On failure every input is re-enabled so the user can retry or close.
             install.Enabled = true;
             destination.Enabled = true;
